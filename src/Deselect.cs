@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class Deselect : MonoBehaviour {
+
+	void OnMouseDown() {
+		GameLogic.Deselect();
+	}
+
+}
