@@ -1,0 +1,27 @@
+using System.Collections;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class NewGameMenu : MonoBehaviour {
+
+	public Text friendsText;
+	public InputField gameNameInput;
+
+	void Start() {
+		GameLogic.DoGetFriends(this);
+	}
+
+	public void AddFriends(ArrayList friends) {
+		string t = string.Empty;
+		foreach(Hashtable friend in friends) {
+			t += (string)friend["name"] + "\n";
+		}
+		friendsText.text = t;
+	}
+
+	public void CreateGame() {
+		Hashtable parameters = new Hashtable();
+		parameters.Add("level", 1);
+		GameLogic.DoCreateGame(gameNameInput.text, parameters);
+	}
+}
