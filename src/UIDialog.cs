@@ -12,7 +12,6 @@ public class UIDialog : MonoBehaviour
     public Text MessageText;
     public GameObject CancelButton;
 
-    private static UIDialog instance;
     private static Queue<Entry> entries = new Queue<Entry>();
     private Entry current;
 
@@ -25,7 +24,6 @@ public class UIDialog : MonoBehaviour
 
     void Awake()
     {
-        instance = this;
         entries = new Queue<Entry>();
     }
 
