@@ -171,7 +171,6 @@ namespace UnityEngine {
   }
 
   public class SpriteRenderer : Component {
-    public Sprite sprite;
   }
 
   public class Sprite : Object {
