@@ -53,7 +53,7 @@ public class GameLogic : MonoBehaviour {
       userToken = PlayerPrefs.GetString("UserToken");
       userPassword = PlayerPrefs.GetString("UserPassword");
     }
-    if(userMail != string.Empty && userPassword != string.Empty) {
+    if(!string.IsNullOrEmpty(userMail) && !string.IsNullOrEmpty(userPassword)) {
       Login(userMail, userPassword, "MainMenu");
     } else {
       LoginDialog.gameObject.SetActive(true);
@@ -308,7 +308,7 @@ public class GameLogic : MonoBehaviour {
   }
 
   void InviteFriend(string searchText) {
-    ServerActionAsync("/user/invite/" + searchText, "get", "Searching", (json) => {
+    ServerActionAsync("/user/invite/" + System.Uri.EscapeDataString(searchText), "get", "Searching", (json) => {
       UIDialog.Queue("Friend found!", "Your friend has been sent a request to connect!\n\nIf this request is accepted, your friend will be selectable for starting a new game.", false);
     }, (response) => {
       if(response.status == 404) {
@@ -369,15 +369,19 @@ public class GameLogic : MonoBehaviour {
   void SocketMessage(object sender, MessageEventArgs e) {
     Hashtable json = (Hashtable)JSON.JsonDecode(e.Data);
     if(json != null)
-      messages.Enqueue(json);
+      lock(messages) messages.Enqueue(json);
   }
 
   void Update() {
     while(callbacks != null && callbacks.Count > 0) {
-      callbacks.Dequeue()();
+      System.Action callback;
+      lock(callbacks) callback = callbacks.Dequeue();
+      callback();
     }
     while(messages != null && messages.Count > 0) {
-      HandleMessage(messages.Dequeue());
+      Hashtable message;
+      lock(messages) message = messages.Dequeue();
+      HandleMessage(message);
     }
   }
 
@@ -454,17 +458,17 @@ public class GameLogic : MonoBehaviour {
       if(parsed) {
         Hashtable json = (Hashtable)obj;
         if((string)json["code"] == "ok") {
-          callbacks.Enqueue(() => {
+          lock(callbacks) callbacks.Enqueue(() => {
             if(success != null) success(json);
           });
         } else {
-          callbacks.Enqueue(() => {
+          lock(callbacks) callbacks.Enqueue(() => {
             if(failure != null) failure(result.response);
           });
         }
       } else {
-        callbacks.Enqueue(() => {
-          if(failure != null) failure(result.response);
+        lock(callbacks) callbacks.Enqueue(() => {
+          if(failure != null) failure(result.response ?? new Response());
         });
       }
     });
@@ -474,7 +478,7 @@ public class GameLogic : MonoBehaviour {
     if(UseLocalhost) {
       ws = new WebSocket ("ws://127.0.0.1:3000");
     } else {
-      ws = new WebSocket ("ws://server.example:8000");
+      ws = new WebSocket ("wss://server.example:8000");
     }
     ws.OnOpen += delegate(object sender, System.EventArgs e) {
       ws.Send("{\"authorization\": \"" + userToken + "\"}");

@@ -216,8 +216,11 @@ public class ServerTests {
     Answer("Unhandled Event");
     server.Stop();
     Assert.True(Until(() => Text("DialogTitle") == "Lost connection!" && Shown("DialogCancel")));
+    GameLogic.DoInviteFriend("nobody");
+    Assert.True(Until(() => !Shown("SpinnerPanel")));
     server = GameServer.Program.Start();
     Answer("Lost connection!");
+    Answer("Error");
     Assert.True(Until(() => GameLogic.instance.SocketOpen));
   }
 
