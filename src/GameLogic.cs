@@ -36,7 +36,7 @@ public class GameLogic : MonoBehaviour {
 
   void Awake() {
     instance = this;
-    Screen.sleepTimeout = -1;
+    Screen.sleepTimeout = SleepTimeout.NeverSleep;
     callbacks = new Queue<System.Action>();
     messages = new Queue<Hashtable>();
     playerById = new Dictionary<string, Player>();

@@ -208,6 +208,10 @@ namespace UnityEngine {
     public static int sleepTimeout;
   }
 
+  public static class SleepTimeout {
+    public const int NeverSleep = -1;
+  }
+
   public enum KeyCode { LeftAlt }
 
   public static class Input {
