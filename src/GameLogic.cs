@@ -349,10 +349,10 @@ public class GameLogic : MonoBehaviour {
 
   void ConfirmInvite(ArrayList invites) {
     Hashtable firstInvite = (Hashtable)invites[0];
-    UIDialog.Queue("Friend request", (string)firstInvite["name"] + "\n\nwants to become friends.\nThis means that you will be able to invite each other for games directly.\n\nDo you accept?", true, (accepted) => {
+    UIDialog.Queue("Friend request", firstInvite["name"] + "\n\nwants to become friends.\nThis means that you will be able to invite each other for games directly.\n\nDo you accept?", true, (accepted) => {
       if(accepted) {
-        ServerActionAsync("/user/addfriend/" + (string)firstInvite["_id"], "post", "Accepting request", (json) => {
-          UIDialog.Queue("Accepted", "You are now friends with " + (string)firstInvite["name"] + ".", false, (acc) => {
+        ServerActionAsync("/user/addfriend/" + firstInvite["_id"], "post", "Accepting request", (json) => {
+          UIDialog.Queue("Accepted", "You are now friends with " + firstInvite["name"] + ".", false, (acc) => {
             invites.RemoveAt(0);
             if(invites.Count > 0) ConfirmInvite(invites);
           });

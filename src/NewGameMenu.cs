@@ -14,7 +14,7 @@ public class NewGameMenu : MonoBehaviour {
 	public void AddFriends(ArrayList friends) {
 		string t = string.Empty;
 		foreach(Hashtable friend in friends) {
-			t += (string)friend["name"] + "\n";
+			t += friend["name"] + "\n";
 		}
 		friendsText.text = t;
 	}
