@@ -281,9 +281,9 @@ public class GameLogic : MonoBehaviour {
   bool AddTileIfWalkable(int x, int y) {
     if(GetBlock(x, y) == null && GetBlock(x, y + 1) == null) { // Can stand there should there be no block, and no block on top
       if(y == 0 || GetBlock(x, y - 1) != null) { // If we're on the ground or on top of a block
-        GameObject t = (GameObject)Instantiate(WalkToTile);
-        t.transform.position = new Vector3(x - 100, y - 100);
-        t.transform.SetParent(ObjectsRoot.transform);
+        GameObject tile = (GameObject)Instantiate(WalkToTile);
+        tile.transform.position = new Vector3(x - 100, y - 100);
+        tile.transform.SetParent(ObjectsRoot.transform);
         return true;
       }
     }

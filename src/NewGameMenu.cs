@@ -12,11 +12,11 @@ public class NewGameMenu : MonoBehaviour {
 	}
 
 	public void AddFriends(ArrayList friends) {
-		string t = string.Empty;
+		string text = string.Empty;
 		foreach(Hashtable friend in friends) {
-			t += friend["name"] + "\n";
+			text += friend["name"] + "\n";
 		}
-		friendsText.text = t;
+		friendsText.text = text;
 	}
 
 	public void CreateGame() {

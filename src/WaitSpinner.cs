@@ -74,12 +74,12 @@ public class WaitSpinner : MonoBehaviour
 
     private void UpdateString()
     {
-        string t = string.Empty;
+        string text = string.Empty;
         foreach (string activity in activities)
         {
-            t += "- " + labels[activity] + "\n";
+            text += "- " + labels[activity] + "\n";
         }
 
-        activityText.text = t;
+        activityText.text = text;
     }
 }
